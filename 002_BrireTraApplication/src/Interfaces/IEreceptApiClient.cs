@@ -1,0 +1,20 @@
+using System.Security.Cryptography.X509Certificates;
+using BrireTra.Application.Models;
+
+namespace BrireTra.Application.Interfaces;
+
+/// <summary>
+/// Kontrakt pro stažení dat z eReceptu.
+///
+/// Aplikace předává vybraný certifikát, kontext stahování a token pro zrušení.
+/// </summary>
+public interface IEreceptApiClient
+{
+    /// <summary>
+    /// The certificate stays owned by the caller; cancellation is forwarded to the download.
+    /// </summary>
+    Task<EreceptDownloadResult> DownloadDataAsync(
+        X509Certificate2 certificate,
+        DownloadContext context,
+        CancellationToken cancellationToken);
+}
