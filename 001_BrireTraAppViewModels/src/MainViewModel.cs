@@ -489,16 +489,16 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         CertificateStatus.Valid => "Platný",
         CertificateStatus.NotYetValid => "Zatím neplatný",
         CertificateStatus.Expired => "Expirovaný",
-        CertificateStatus.NoPrivateKey => "Chybí privátní klíč",
-        CertificateStatus.Untrusted => "Neplatný",
+        CertificateStatus.WithoutPrivateKey => "Chybí privátní klíč",
+        CertificateStatus.Invalid => "Neplatný",
         _ => "Zatím nevybraný"
     };
 
     public Brush CertificateStatusBrush => _selectedCertificate?.Info.Status switch
     {
         CertificateStatus.Valid => SuccessBrush,
-        CertificateStatus.NotYetValid or CertificateStatus.NoPrivateKey => WarningBrush,
-        CertificateStatus.Expired or CertificateStatus.Untrusted => ErrorBrush,
+        CertificateStatus.NotYetValid or CertificateStatus.WithoutPrivateKey => WarningBrush,
+        CertificateStatus.Expired or CertificateStatus.Invalid => ErrorBrush,
         _ => NeutralBrush
     };
 

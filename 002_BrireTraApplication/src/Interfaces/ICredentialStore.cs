@@ -8,9 +8,9 @@ public interface ICredentialStore
     /// <summary>
     /// Null means no key has been stored yet.
     /// </summary>
-    Task<string?> GetApiKeyAsync(CancellationToken cancellationToken);
+    Task<string?> GetApiKeyAsync(CancellationToken cancellationToken = default);
 
-    Task SaveApiKeyAsync(string apiKey, CancellationToken cancellationToken);
+    Task SaveApiKeyAsync(string apiKey, CancellationToken cancellationToken = default);
 
-    Task DeleteApiKeyAsync(CancellationToken cancellationToken);
+    Task DeleteApiKeyAsync(CancellationToken cancellationToken = default);
 }

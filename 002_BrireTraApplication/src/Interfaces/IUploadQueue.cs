@@ -18,7 +18,7 @@ public interface IUploadQueue
     /// Возвращает описания загрузок, ожидающих повторной отправки.
     /// </summary>
     /// <param name="cancellationToken">Токен отмены операции.</param>
-    Task<IReadOnlyList<PendingUploadInfo>> GetPendingAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<PendingUploadInfo>> GetPendingAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Повторно отправляет все подготовленные загрузки в Cybevio.

@@ -1,0 +1,8 @@
+namespace BrireTra.App;
+
+/// <summary>
+/// The program's start.
+/// </summary>
+public partial class App : System.Windows.Application
+{
+}
