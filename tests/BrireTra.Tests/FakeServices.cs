@@ -21,7 +21,7 @@ internal sealed class FakeServices :
 {
     public EreceptDownloadResult Erecept { get; set; } = EreceptDownloadResult.Success([Record("prescription")]);
     public EzadankaDownloadResult Ezadanka { get; set; } = EzadankaDownloadResult.Success([Record("request"), Record("request")]);
-    public CybevioUploadResult Upload { get; set; } = CybevioUploadResult.Successful("server-1");
+    public Func<ExternalDataUploadRequest, CybevioUploadResult> Upload { get; set; } = _ => CybevioUploadResult.Successful("server-1");
     public List<PortalZpMessageInfo> Messages { get; } = [];
     public HashSet<string> Registry { get; } = [];
     public Dictionary<string, DateTimeOffset> Watermarks { get; } = [];
@@ -92,7 +92,7 @@ internal sealed class FakeServices :
     public Task<CybevioUploadResult> UploadAsync(ExternalDataUploadRequest request, string apiKey, CancellationToken cancellationToken)
     {
         Uploaded.Add(request);
-        return Task.FromResult(Upload);
+        return Task.FromResult(Upload(request));
     }
 
     public Task<PortalZpDocumentUploadResult> UploadPortalZpDocumentAsync(PortalZpDocument document, string cybevioKey, CancellationToken cancellationToken)

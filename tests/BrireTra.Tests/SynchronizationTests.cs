@@ -112,7 +112,7 @@ public sealed class SynchronizationTests
     [InlineData(ServiceFailureKind.ApiKeyInvalid, false)]
     public async Task FailedUploadIsQueuedOnlyWhenTransient(ServiceFailureKind kind, bool queued)
     {
-        var fakes = new FakeServices { Upload = CybevioUploadResult.Failed(new ExternalServiceFailure(kind)) };
+        var fakes = new FakeServices { Upload = _ => CybevioUploadResult.Failed(new ExternalServiceFailure(kind)) };
         using var certificate = FakeServices.CreateCertificate();
 
         var result = await fakes.CreateService().SynchronizeAsync(new(certificate, "key"), null, CancellationToken.None);

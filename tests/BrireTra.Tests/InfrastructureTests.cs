@@ -1,0 +1,117 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using BrireTra.Application.Certificates;
+using BrireTra.Application.Interfaces;
+using BrireTra.Application.Models;
+using BrireTra.Application.Options;
+using BrireTra.Infrastructure.Certificates;
+using BrireTra.Infrastructure.DependencyInjection;
+using BrireTra.Infrastructure.Storage;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BrireTra.Tests;
+
+public sealed class InfrastructureTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("brireTra-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Fact]
+    public async Task CertificateFileOpensOnlyWithItsPassword()
+    {
+        using var certificate = FakeServices.CreateCertificate();
+        var path = Path.Combine(_folder, "user.pfx");
+        File.WriteAllBytes(path, certificate.Export(X509ContentType.Pfx, "heslo"));
+        var service = new CertificateService();
+
+        using var loaded = await service.LoadCertificateFromFileAsync(path, "heslo", CancellationToken.None);
+        var refused = await Assert.ThrowsAsync<CertificateLoadException>(() => service.LoadCertificateFromFileAsync(path, "jine", CancellationToken.None));
+
+        Assert.Equal((certificate.Thumbprint, CertificateSource.File, true), (loaded.Info.Thumbprint, loaded.Source, loaded.Info.HasPrivateKey));
+        Assert.Equal(CertificateValidationFailure.PasswordInvalid, refused.Failure);
+    }
+
+    [Fact]
+    public void CertificateValidationReportsExpiryMissingKeyAndUntrustedChain()
+    {
+        var service = new CertificateService();
+        using var expired = FakeServices.CreateCertificate(DateTimeOffset.UtcNow.AddDays(-1));
+        using var current = FakeServices.CreateCertificate();
+        using var withoutKey = X509CertificateLoader.LoadCertificate(current.RawData);
+
+        Assert.Equal(CertificateValidationFailure.Expired, service.ValidateCertificate(expired).Failure);
+        Assert.Equal(CertificateValidationFailure.WithoutPrivateKey, service.ValidateCertificate(withoutKey).Failure);
+        Assert.Equal(CertificateStatus.Invalid, service.ValidateCertificate(current).Status);
+    }
+
+    [Fact]
+    public async Task RetryDropsSentUploadsAndKeepsFailedOnesWithAttemptAndError()
+    {
+        var failing = Guid.NewGuid();
+        var fakes = new FakeServices
+        {
+            Upload = request => request.TransferId == failing
+                ? CybevioUploadResult.Failed(new ExternalServiceFailure(ServiceFailureKind.Unavailable))
+                : CybevioUploadResult.Successful("server")
+        };
+        var queue = new UploadQueue(Path.Combine(_folder, "queue"), fakes);
+        await queue.EnqueueAsync(Pending(failing), CancellationToken.None);
+        await queue.EnqueueAsync(Pending(Guid.NewGuid()), CancellationToken.None);
+
+        await queue.RetryPendingAsync("key", CancellationToken.None);
+
+        var pending = Assert.Single(await queue.GetPendingAsync());
+        Assert.Equal((failing, 1, 1), (pending.TransferId, pending.AttemptCount, pending.EreceptRecordCount));
+        Assert.Contains("\"lastErrorCode\":\"Unavailable\"", File.ReadAllText(Directory.GetFiles(Path.Combine(_folder, "queue")).Single()));
+    }
+
+    [Fact]
+    public async Task StoresKeepWhatTheyWereGivenAcrossInstances()
+    {
+        var watermark = DateTimeOffset.UtcNow;
+        new UserSettingsStore(_folder).Save(new UserSettings { LastSuccessfulTransferUtc = watermark, BatchUploadFolder = "C:\\davky" });
+        await new PortalZpSynchronizationStateStore(Path.Combine(_folder, "state.json")).SetWatermarkAsync("201", "BOX", watermark, CancellationToken.None);
+        await new PortalZpUploadRegistry(Path.Combine(_folder, "registry.json")).MarkUploadedAsync("201/BOX/1/a.pdf", CancellationToken.None);
+
+        var settings = new UserSettingsStore(_folder).Load();
+        var state = new PortalZpSynchronizationStateStore(Path.Combine(_folder, "state.json"));
+        var registry = new PortalZpUploadRegistry(Path.Combine(_folder, "registry.json"));
+
+        Assert.Equal((watermark, "C:\\davky"), (settings.LastSuccessfulTransferUtc, settings.BatchUploadFolder));
+        Assert.Equal(watermark, await state.GetWatermarkAsync("201", "BOX", CancellationToken.None));
+        Assert.Null(await state.GetWatermarkAsync("201", "OTHER", CancellationToken.None));
+        Assert.True(await registry.ContainsAsync("201/BOX/1/a.pdf", CancellationToken.None));
+        Assert.False(await registry.ContainsAsync("201/BOX/1/b.pdf", CancellationToken.None));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CompositionResolvesEveryRegisteredContract(bool demo)
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Demo:Enabled"] = $"{demo}", ["Demo:MockCybevioUpload"] = $"{demo}" })
+            .Build();
+        var services = new ServiceCollection().AddBrireTraInfrastructure(configuration, _folder);
+        using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+
+        foreach (var contract in services.Select(service => service.ServiceType).Where(type => type.Namespace!.StartsWith("BrireTra.")))
+        {
+            Assert.NotNull(provider.GetRequiredService(contract));
+        }
+
+        Assert.Equal(demo, provider.GetRequiredService<IEreceptApiClient>() is Infrastructure.Demo.DemoDataSource);
+    }
+
+    private static PendingUpload Pending(Guid transferId)
+    {
+        var section = new ExternalDataSourceSection(SourceTransferStatus.Success, null, [FakeServices.Record("prescription")]);
+        return new PendingUpload(
+            new ExternalDataUploadRequest(transferId, DateTimeOffset.UtcNow, new ClientApplicationOptions(), section, section, section),
+            DateTimeOffset.UtcNow,
+            0,
+            null);
+    }
+}
