@@ -1,0 +1,112 @@
+using BrireTra.Application.Interfaces;
+using BrireTra.Application.Models;
+using BrireTra.Application.Synchronization;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BrireTra.Tests;
+
+[Collection(nameof(StubFixture))]
+public sealed class StubTests(StubFixture stubs)
+{
+    [Fact]
+    public async Task TransferSendsRecordsOfTheIntervalToCybevioInOneRequest()
+    {
+        using var provider = stubs.CreateProvider();
+        provider.GetRequiredService<IUserSettingsStore>().Save(new UserSettings { LastSuccessfulTransferUtc = new DateTimeOffset(2026, 2, 1, 0, 0, 0, TimeSpan.Zero) });
+
+        var result = await provider.GetRequiredService<ISynchronizationService>()
+            .SynchronizeAsync(new(stubs.ClientCertificate, StubFixture.ApiKey), null, CancellationToken.None);
+
+        Assert.True(result.IsSuccess, result.UserMessage);
+        Assert.Equal((1, 1), (result.EreceptRecordCount, result.EzadankaRecordCount));
+        var received = stubs.Server.CybevioUploads.Single(upload => upload.GetProperty("transferId").GetGuid() == result.TransferId);
+        Assert.Equal($"cyb-{stubs.Server.CybevioUploads.Count}", result.ServerTransferId);
+        Assert.Equal("ER-2", received.GetProperty("erecept").GetProperty("records")[0].GetProperty("payload").GetProperty("id").GetString());
+        Assert.Equal("success", received.GetProperty("ezadanka").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task RefusedKeyIsNotQueuedButUnreachableCybevioIsQueuedAndRetried()
+    {
+        var dataFolder = Directory.CreateTempSubdirectory("brireTra-app-").FullName;
+        using var refusing = stubs.CreateProvider(dataFolder);
+        using var unreachable = stubs.CreateProvider(dataFolder, ("CybevioApi:BaseUrl", "https://127.0.0.1:1/cybevio/"));
+        using var reachable = stubs.CreateProvider(dataFolder);
+        var queue = reachable.GetRequiredService<IUploadQueue>();
+
+        var refused = await refusing.GetRequiredService<ISynchronizationService>()
+            .SynchronizeAsync(new(stubs.ClientCertificate, "wrong-key"), null, CancellationToken.None);
+        var queued = await unreachable.GetRequiredService<ISynchronizationService>()
+            .SynchronizeAsync(new(stubs.ClientCertificate, StubFixture.ApiKey), null, CancellationToken.None);
+        var pending = Assert.Single(await queue.GetPendingAsync());
+        await queue.RetryPendingAsync(StubFixture.ApiKey, CancellationToken.None);
+
+        Assert.Equal((SynchronizationErrorType.CybevioApiKeyInvalid, false), (refused.ErrorType, refused.WasQueued));
+        Assert.Equal((SynchronizationErrorType.NetworkUnavailable, true), (queued.ErrorType, queued.WasQueued));
+        Assert.Equal(queued.TransferId, pending.TransferId);
+        Assert.Empty(await queue.GetPendingAsync());
+        Assert.Contains(stubs.Server.CybevioUploads, upload => upload.GetProperty("transferId").GetGuid() == queued.TransferId);
+    }
+
+    [Fact]
+    public async Task EreceptRefusesUnknownCertificateAndFailedHealthCheck()
+    {
+        using var provider = stubs.CreateProvider();
+        using var missing = stubs.CreateProvider(null, ("EreceptApi:BaseUrl", stubs.Server.BaseUrl + "nowhere/"));
+        using var unknown = FakeServices.CreateCertificate();
+        var context = new DownloadContext(Guid.NewGuid(), DateTimeOffset.UtcNow);
+
+        var refused = await provider.GetRequiredService<IEreceptApiClient>().DownloadDataAsync(unknown, context, CancellationToken.None);
+        var unhealthy = await missing.GetRequiredService<IEreceptApiClient>().DownloadDataAsync(stubs.ClientCertificate, context, CancellationToken.None);
+
+        Assert.Equal((ServiceFailureKind.AuthenticationFailed, 401), (refused.Failure!.Kind, refused.Failure.StatusCode));
+        Assert.Equal((ServiceFailureKind.BadRequest, 404), (unhealthy.Failure!.Kind, unhealthy.Failure.StatusCode));
+    }
+
+    [Fact]
+    public async Task VzpNamesTheIssuedCertificateAndRefusesOthers()
+    {
+        using var provider = stubs.CreateProvider();
+        using var unknown = FakeServices.CreateCertificate();
+        var client = provider.GetRequiredService<IVzpB2bApiClient>();
+
+        var known = await client.GetCertificateStatusAsync(stubs.ClientCertificate, CancellationToken.None);
+        var refused = await client.GetCertificateStatusAsync(unknown, CancellationToken.None);
+
+        Assert.True(known.IsSuccess);
+        Assert.Contains("CN=BrireTra Stub Client", known.ResponseText);
+        Assert.Equal((false, 401), (refused.IsSuccess, refused.StatusCode));
+    }
+
+    [Fact]
+    public async Task RepeatedDocumentIsAnsweredAsDuplicate()
+    {
+        using var provider = stubs.CreateProvider();
+        var client = provider.GetRequiredService<ICybevioApiClient>();
+        var document = new PortalZpDocument($"201/BOX/{Guid.NewGuid()}/a.PDF", "201", "BOX", "M", "a.PDF", [1, 2, 3]);
+
+        var first = await client.UploadPortalZpDocumentAsync(document, StubFixture.ApiKey, CancellationToken.None);
+        var second = await client.UploadPortalZpDocumentAsync(document, StubFixture.ApiKey, CancellationToken.None);
+
+        Assert.Equal((true, false, "pdf"), (first.IsSuccess, first.Duplicate, first.DocumentType));
+        Assert.Equal((true, true), (second.IsSuccess, second.Duplicate));
+    }
+
+    [Fact]
+    public async Task DemoModeWithMockedUploadCallsNoServer()
+    {
+        using var provider = stubs.CreateProvider(
+            null,
+            ("Demo:Enabled", "true"),
+            ("Demo:MockCybevioUpload", "true"),
+            ("Demo:SimulatedDelayMilliseconds", "0"),
+            ("CybevioApi:BaseUrl", "https://127.0.0.1:1/"),
+            ("EreceptApi:BaseUrl", "https://127.0.0.1:1/"));
+
+        var result = await provider.GetRequiredService<ISynchronizationService>()
+            .SynchronizeAsync(new(stubs.ClientCertificate, "any-key"), null, CancellationToken.None);
+
+        Assert.True(result.IsSuccess, result.UserMessage);
+        Assert.Equal((1, 1, $"mock-{result.TransferId:N}"), (result.EreceptRecordCount, result.EzadankaRecordCount, result.ServerTransferId));
+    }
+}
