@@ -71,9 +71,14 @@ public sealed class StubFixture : IAsyncLifetime
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
         return new ServiceCollection()
-            .AddBrireTraInfrastructure(configuration, dataFolder ?? Directory.CreateTempSubdirectory("brireTra-app-").FullName)
+            .AddBrireTraInfrastructure(configuration, dataFolder ?? NewDataFolder())
             .BuildServiceProvider();
     }
+
+    /// <summary>
+    /// A program data folder inside the fixture's folder, removed with it.
+    /// </summary>
+    public string NewDataFolder() => Path.Combine(_folder, Guid.NewGuid().ToString("N"));
 
     private static void Write(string folder, string name, string content)
     {

@@ -28,7 +28,7 @@ public sealed class StubTests(StubFixture stubs)
     [Fact]
     public async Task RefusedKeyIsNotQueuedButUnreachableCybevioIsQueuedAndRetried()
     {
-        var dataFolder = Directory.CreateTempSubdirectory("brireTra-app-").FullName;
+        var dataFolder = stubs.NewDataFolder();
         using var refusing = stubs.CreateProvider(dataFolder);
         using var unreachable = stubs.CreateProvider(dataFolder, ("CybevioApi:BaseUrl", "https://127.0.0.1:1/cybevio/"));
         using var reachable = stubs.CreateProvider(dataFolder);

@@ -89,22 +89,26 @@ public sealed class SynchronizationTests
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task FailedSourceUploadsPartiallyOnlyWhenAllowed(bool allowPartialUpload)
+    [InlineData(true, false, true)]
+    [InlineData(false, false, false)]
+    [InlineData(true, true, false)]
+    public async Task FailedSourceUploadsPartiallyOnlyWhenAllowedAndSomethingIsLeft(bool allowPartialUpload, bool everySourceFails, bool uploaded)
     {
         var fakes = new FakeServices { Ezadanka = EzadankaDownloadResult.Failed(Timeout) };
+        if (everySourceFails)
+        {
+            fakes.Erecept = EreceptDownloadResult.Failed(Timeout);
+        }
+
         using var certificate = FakeServices.CreateCertificate();
 
         var result = await fakes.CreateService(allowPartialUpload).SynchronizeAsync(new(certificate, "key"), null, CancellationToken.None);
 
-        Assert.Equal(allowPartialUpload, result.IsSuccess);
-        Assert.Equal(allowPartialUpload, result.IsPartialUpload);
-        Assert.Equal(allowPartialUpload ? 1 : 0, fakes.Uploaded.Count);
-        if (!allowPartialUpload)
-        {
-            Assert.Equal(SynchronizationErrorType.EzadankaUnavailable, result.ErrorType);
-        }
+        Assert.Equal((uploaded, uploaded), (result.IsSuccess, result.IsPartialUpload));
+        Assert.Equal(uploaded ? 1 : 0, fakes.Uploaded.Count);
+        Assert.Equal(
+            uploaded ? SynchronizationErrorType.None : everySourceFails ? SynchronizationErrorType.EreceptUnavailable : SynchronizationErrorType.EzadankaUnavailable,
+            result.ErrorType);
     }
 
     [Theory]

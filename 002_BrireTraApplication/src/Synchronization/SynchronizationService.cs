@@ -122,7 +122,8 @@ public sealed class SynchronizationService : ISynchronizationService
             ezadanka = await _ezadankaApiClient.DownloadDataAsync(certificate, context, cancellationToken);
             progress?.Report(new(SynchronizationStep.DownloadingPortalZp, 50, "Stahuji dokumenty z Portálu ZP…"));
             var newestMessages = new Dictionary<(string InsuranceCompany, string MailboxId), DateTimeOffset>();
-            portalZp = _portalZpOptions.Enabled && settings.SynchronizePortalZpDocuments
+            var portalZpEnabled = _portalZpOptions.Enabled && settings.SynchronizePortalZpDocuments;
+            portalZp = portalZpEnabled
                 ? await DownloadPortalZpAsync(certificate, newestMessages, cancellationToken)
                 : PortalZpDownloadResult.Success();
 
@@ -134,7 +135,8 @@ public sealed class SynchronizationService : ISynchronizationService
                 }
                 .Where(source => source.Failure is not null)
                 .ToArray();
-            if (failures.Length == 3 || (failures.Length > 0 && !_options.AllowPartialUpload))
+            // Every source failed: the two always asked, and Portál ZP when it was asked too.
+            if (failures.Length == (portalZpEnabled ? 3 : 2) || (failures.Length > 0 && !_options.AllowPartialUpload))
             {
                 return Fail(_errorMapper.MapService(failures[0].System, failures[0].Failure!));
             }
