@@ -34,6 +34,29 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task StoreCertificateIsListedAndLoadedByThumbprint()
+    {
+        using var certificate = FakeServices.CreateCertificate();
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            var service = new CertificateService();
+
+            var listed = Assert.Single(await service.GetCertificatesFromStoreAsync(CancellationToken.None), info => info.Thumbprint == certificate.Thumbprint);
+            using var loaded = await service.LoadCertificateFromStoreAsync(certificate.Thumbprint, CancellationToken.None);
+
+            Assert.Equal(("BrireTra Test", CertificateStatus.Invalid), (listed.DisplayName, listed.Status));
+            Assert.Equal((CertificateSource.WindowsStore, true), (loaded.Source, loaded.Certificate.HasPrivateKey));
+        }
+        finally
+        {
+            store.Remove(certificate);
+        }
+    }
+
+    [Fact]
     public void CertificateValidationReportsExpiryMissingKeyAndUntrustedChain()
     {
         var service = new CertificateService();
