@@ -39,6 +39,7 @@ internal sealed class FakeServices :
         this, this, this,
         Options.Create(new SynchronizationOptions { AllowPartialUpload = allowPartialUpload }),
         Options.Create(new PortalZpOptions { Enabled = portalZpEnabled, UsePilot = true }),
+        Options.Create(new DemoModeOptions()),
         NullLogger<SynchronizationService>.Instance);
 
     public static X509Certificate2 CreateCertificate(DateTimeOffset? notAfter = null)

@@ -93,6 +93,34 @@ public sealed class StubTests(StubFixture stubs)
     }
 
     [Fact]
+    public async Task MockedUploadRecordsNothingSoARealTransferSendsItLater()
+    {
+        var dataFolder = stubs.NewDataFolder();
+        var batchFolder = Path.Combine(dataFolder, "batches");
+        var batchId = Guid.NewGuid();
+        var batchFile = $"{batchId:N}.json";
+        Directory.CreateDirectory(batchFolder);
+        File.WriteAllText(Path.Combine(batchFolder, batchFile), $$"""{ "transferId": "{{batchId}}" }""");
+        (string, string?)[] portalZp = [("PortalZp:Enabled", "true"), ("PortalZp:UsePilot", "true")];
+        using var mocked = stubs.CreateProvider(dataFolder, [.. portalZp, ("Demo:MockCybevioUpload", "true"), ("Demo:SimulatedDelayMilliseconds", "0")]);
+        using var real = stubs.CreateProvider(dataFolder, portalZp);
+        real.GetRequiredService<IUserSettingsStore>().Save(new UserSettings { UploadBatchesFromFolder = true, BatchUploadFolder = batchFolder });
+        const string document = "PILOT/SCHRANKA/SCHRANKA/1/protokol.txt";
+
+        await mocked.GetRequiredService<ISynchronizationService>().SynchronizeAsync(new(stubs.ClientCertificate, "any-key"), null, CancellationToken.None);
+        Assert.False(await real.GetRequiredService<IPortalZpUploadRegistry>().ContainsAsync(document, CancellationToken.None));
+        Assert.Null(await real.GetRequiredService<IPortalZpSynchronizationStateStore>().GetWatermarkAsync("PILOT", "SCHRANKA", CancellationToken.None));
+        Assert.True(File.Exists(Path.Combine(batchFolder, batchFile)));
+        var result = await real.GetRequiredService<ISynchronizationService>()
+            .SynchronizeAsync(new(stubs.ClientCertificate, StubFixture.ApiKey), null, CancellationToken.None);
+
+        Assert.Equal((true, 1), (result.IsSuccess, result.PortalZpDocumentCount));
+        Assert.True(await real.GetRequiredService<IPortalZpUploadRegistry>().ContainsAsync(document, CancellationToken.None));
+        Assert.True(File.Exists(Path.Combine(batchFolder, "odeslano", batchFile)));
+        Assert.Contains(stubs.Server.CybevioUploads, upload => upload.GetProperty("transferId").GetGuid() == batchId);
+    }
+
+    [Fact]
     public async Task DemoModeWithMockedUploadCallsNoServer()
     {
         using var provider = stubs.CreateProvider(

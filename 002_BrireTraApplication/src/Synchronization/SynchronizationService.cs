@@ -30,6 +30,7 @@ public sealed class SynchronizationService : ISynchronizationService
     private readonly IUploadQueue _uploadQueue;
     private readonly SynchronizationOptions _options;
     private readonly PortalZpOptions _portalZpOptions;
+    private readonly DemoModeOptions _demoOptions;
     private readonly ILogger<SynchronizationService> _logger;
 
     public SynchronizationService(
@@ -47,6 +48,7 @@ public sealed class SynchronizationService : ISynchronizationService
         IUploadQueue uploadQueue,
         IOptions<SynchronizationOptions> options,
         IOptions<PortalZpOptions> portalZpOptions,
+        IOptions<DemoModeOptions> demoOptions,
         ILogger<SynchronizationService> logger)
     {
         _certificateService = certificateService ?? throw new ArgumentNullException(nameof(certificateService));
@@ -63,6 +65,7 @@ public sealed class SynchronizationService : ISynchronizationService
         _uploadQueue = uploadQueue ?? throw new ArgumentNullException(nameof(uploadQueue));
         _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
         _portalZpOptions = portalZpOptions?.Value ?? throw new ArgumentNullException(nameof(portalZpOptions));
+        _demoOptions = demoOptions?.Value ?? throw new ArgumentNullException(nameof(demoOptions));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
@@ -247,7 +250,8 @@ public sealed class SynchronizationService : ISynchronizationService
 
     /// <summary>
     /// A document that went through (a duplicate too) is registered; a mailbox's watermark moves
-    /// only when all of its documents went through, so a failed one is sent again next time.
+    /// only when all of its documents went through, so a failed one is sent again next time. A mocked
+    /// upload sent nothing, so it registers nothing and moves no watermark.
     /// </summary>
     private async Task UploadPortalZpDocumentsAsync(
         IReadOnlyList<PortalZpDocument> documents,
@@ -255,28 +259,30 @@ public sealed class SynchronizationService : ISynchronizationService
         string apiKey,
         CancellationToken cancellationToken)
     {
+        var mocked = _demoOptions.MockPortalZpUpload ?? _demoOptions.MockCybevioUpload;
         var incompleteMailboxes = new HashSet<(string, string)>();
         foreach (var document in documents)
         {
             var result = await _cybevioApiClient.UploadPortalZpDocumentAsync(document, apiKey, cancellationToken);
-            if (result.IsSuccess)
+            if (result.IsSuccess && !mocked)
             {
                 await _portalZpUploadRegistry.MarkUploadedAsync(document.SourceDocumentId, cancellationToken);
             }
-            else
+            else if (!result.IsSuccess)
             {
                 incompleteMailboxes.Add((document.InsuranceCompany, document.MailboxId));
             }
         }
 
-        foreach (var (mailbox, newest) in newestMessages.Where(pair => !incompleteMailboxes.Contains(pair.Key)))
+        foreach (var (mailbox, newest) in newestMessages.Where(pair => !mocked && !incompleteMailboxes.Contains(pair.Key)))
         {
             await _portalZpStateStore.SetWatermarkAsync(mailbox.InsuranceCompany, mailbox.MailboxId, newest, cancellationToken);
         }
     }
 
     /// <summary>
-    /// Each file directly in the batch folder is uploaded; a sent one moves into the sent subfolder.
+    /// Each file directly in the batch folder is uploaded; a sent one moves into the sent subfolder,
+    /// unless the upload was mocked.
     /// </summary>
     private async Task UploadBatchFilesAsync(UserSettings settings, string apiKey, CancellationToken cancellationToken)
     {
@@ -290,7 +296,7 @@ public sealed class SynchronizationService : ISynchronizationService
         {
             var fileName = Path.GetFileName(filePath);
             var content = await File.ReadAllBytesAsync(filePath, cancellationToken);
-            if (await _batchUploadClient.UploadAsync(fileName, content, apiKey, cancellationToken))
+            if (await _batchUploadClient.UploadAsync(fileName, content, apiKey, cancellationToken) && !_demoOptions.MockCybevioUpload)
             {
                 Directory.CreateDirectory(sentFolder);
                 File.Move(filePath, Path.Combine(sentFolder, fileName), overwrite: true);
