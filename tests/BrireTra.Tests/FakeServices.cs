@@ -27,7 +27,6 @@ internal sealed class FakeServices :
     public Dictionary<string, DateTimeOffset> Watermarks { get; } = [];
     public List<ExternalDataUploadRequest> Uploaded { get; } = [];
     public List<string> UploadedDocuments { get; } = [];
-    public List<PendingUpload> Queue { get; } = [];
     public List<SynchronizationProgress> Progress { get; } = [];
     public Action? OnEzadanka { get; set; }
 
@@ -41,6 +40,16 @@ internal sealed class FakeServices :
         Options.Create(new PortalZpOptions { Enabled = portalZpEnabled, UsePilot = true }),
         Options.Create(new DemoModeOptions()),
         NullLogger<SynchronizationService>.Instance);
+
+    public static PendingUpload Pending(Guid transferId)
+    {
+        var section = new ExternalDataSourceSection(SourceTransferStatus.Success, null, [Record("prescription")]);
+        return new PendingUpload(
+            new ExternalDataUploadRequest(transferId, DateTimeOffset.UtcNow, new ClientApplicationOptions(), section, section, section),
+            DateTimeOffset.UtcNow,
+            0,
+            null);
+    }
 
     public static X509Certificate2 CreateCertificate(DateTimeOffset? notAfter = null)
     {
@@ -104,11 +113,7 @@ internal sealed class FakeServices :
 
     public Task<bool> UploadAsync(string fileName, byte[] content, string apiKey, CancellationToken cancellationToken) => Task.FromResult(true);
 
-    public Task EnqueueAsync(PendingUpload upload, CancellationToken cancellationToken)
-    {
-        Queue.Add(upload);
-        return Task.CompletedTask;
-    }
+    public Task EnqueueAsync(PendingUpload upload, CancellationToken cancellationToken) => Task.CompletedTask;
 
     public Task<IReadOnlyList<PendingUploadInfo>> GetPendingAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
     public Task RetryPendingAsync(string apiKey, CancellationToken cancellationToken) => throw new NotSupportedException();

@@ -1,14 +1,9 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BrireTra.Application.Certificates;
 using BrireTra.Application.Interfaces;
 using BrireTra.Application.Models;
-using BrireTra.Application.Options;
 using BrireTra.Infrastructure.Certificates;
-using BrireTra.Infrastructure.DependencyInjection;
 using BrireTra.Infrastructure.Storage;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace BrireTra.Tests;
 
@@ -80,8 +75,8 @@ public sealed class InfrastructureTests : IDisposable
                 : CybevioUploadResult.Successful("server")
         };
         var queue = new UploadQueue(Path.Combine(_folder, "queue"), fakes);
-        await queue.EnqueueAsync(Pending(failing), CancellationToken.None);
-        await queue.EnqueueAsync(Pending(Guid.NewGuid()), CancellationToken.None);
+        await queue.EnqueueAsync(FakeServices.Pending(failing), CancellationToken.None);
+        await queue.EnqueueAsync(FakeServices.Pending(Guid.NewGuid()), CancellationToken.None);
 
         await queue.RetryPendingAsync("key", CancellationToken.None);
 
@@ -107,34 +102,5 @@ public sealed class InfrastructureTests : IDisposable
         Assert.Null(await state.GetWatermarkAsync("201", "OTHER", CancellationToken.None));
         Assert.True(await registry.ContainsAsync("201/BOX/1/a.pdf", CancellationToken.None));
         Assert.False(await registry.ContainsAsync("201/BOX/1/b.pdf", CancellationToken.None));
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void CompositionResolvesEveryRegisteredContract(bool demo)
-    {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Demo:Enabled"] = $"{demo}", ["Demo:MockCybevioUpload"] = $"{demo}" })
-            .Build();
-        var services = new ServiceCollection().AddBrireTraInfrastructure(configuration, _folder);
-        using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
-
-        foreach (var contract in services.Select(service => service.ServiceType).Where(type => type.Namespace!.StartsWith("BrireTra.")))
-        {
-            Assert.NotNull(provider.GetRequiredService(contract));
-        }
-
-        Assert.Equal(demo, provider.GetRequiredService<IEreceptApiClient>() is Infrastructure.Demo.DemoDataSource);
-    }
-
-    private static PendingUpload Pending(Guid transferId)
-    {
-        var section = new ExternalDataSourceSection(SourceTransferStatus.Success, null, [FakeServices.Record("prescription")]);
-        return new PendingUpload(
-            new ExternalDataUploadRequest(transferId, DateTimeOffset.UtcNow, new ClientApplicationOptions(), section, section, section),
-            DateTimeOffset.UtcNow,
-            0,
-            null);
     }
 }

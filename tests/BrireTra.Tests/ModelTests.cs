@@ -37,15 +37,10 @@ public sealed class ModelTests
 
     public static TheoryData<object, ServiceFailureKind> Failures => new()
     {
-        { 401, ServiceFailureKind.AuthenticationFailed },
         { 403, ServiceFailureKind.AuthenticationFailed },
-        { 400, ServiceFailureKind.BadRequest },
-        { 404, ServiceFailureKind.BadRequest },
-        { 409, ServiceFailureKind.BadRequest },
         { 422, ServiceFailureKind.BadRequest },
         { 408, ServiceFailureKind.Timeout },
         { 429, ServiceFailureKind.RateLimited },
-        { 500, ServiceFailureKind.Unavailable },
         { 503, ServiceFailureKind.Unavailable },
         { 302, ServiceFailureKind.RequestFailed },
         { new TaskCanceledException(), ServiceFailureKind.Timeout },

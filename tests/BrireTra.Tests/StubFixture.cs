@@ -20,6 +20,8 @@ public sealed class StubFixture : IAsyncLifetime
 
     public X509Certificate2 ClientCertificate { get; private set; } = null!;
 
+    public string ClientCertificatePath => Path.Combine(_folder, "client.pfx");
+
     public async Task InitializeAsync()
     {
         var data = Path.Combine(_folder, "data");
@@ -36,9 +38,8 @@ public sealed class StubFixture : IAsyncLifetime
             Write(folder, file, $"obsah {message}");
         }
 
-        var certificatePath = Path.Combine(_folder, "client.pfx");
-        Server = await StubServer.StartAsync(data, 0, certificatePath, "heslo");
-        ClientCertificate = X509CertificateLoader.LoadPkcs12FromFile(certificatePath, "heslo");
+        Server = await StubServer.StartAsync(data, 0, ClientCertificatePath, "heslo");
+        ClientCertificate = X509CertificateLoader.LoadPkcs12FromFile(ClientCertificatePath, "heslo");
     }
 
     public async Task DisposeAsync()
@@ -48,11 +49,14 @@ public sealed class StubFixture : IAsyncLifetime
         Directory.Delete(_folder, recursive: true);
     }
 
+    public ServiceProvider CreateProvider(string? dataFolder = null, params (string Key, string? Value)[] settings)
+        => CreateServices(dataFolder, settings).BuildServiceProvider();
+
     /// <summary>
     /// The composition over its own data folder, with every service at the stand-ins; settings
     /// given here override that.
     /// </summary>
-    public ServiceProvider CreateProvider(string? dataFolder = null, params (string Key, string? Value)[] settings)
+    public IServiceCollection CreateServices(string? dataFolder = null, params (string Key, string? Value)[] settings)
     {
         var values = new Dictionary<string, string?>
         {
@@ -70,9 +74,7 @@ public sealed class StubFixture : IAsyncLifetime
         }
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        return new ServiceCollection()
-            .AddBrireTraInfrastructure(configuration, dataFolder ?? NewDataFolder())
-            .BuildServiceProvider();
+        return new ServiceCollection().AddBrireTraInfrastructure(configuration, dataFolder ?? NewDataFolder());
     }
 
     /// <summary>

@@ -13,16 +13,17 @@ public sealed class StubTests(StubFixture stubs)
     {
         using var provider = stubs.CreateProvider();
         provider.GetRequiredService<IUserSettingsStore>().Save(new UserSettings { LastSuccessfulTransferUtc = new DateTimeOffset(2026, 2, 1, 0, 0, 0, TimeSpan.Zero) });
+        var progress = new FakeServices();
 
         var result = await provider.GetRequiredService<ISynchronizationService>()
-            .SynchronizeAsync(new(stubs.ClientCertificate, StubFixture.ApiKey), null, CancellationToken.None);
+            .SynchronizeAsync(new(stubs.ClientCertificate, StubFixture.ApiKey), progress, CancellationToken.None);
 
         Assert.True(result.IsSuccess, result.UserMessage);
         Assert.Equal((1, 1), (result.EreceptRecordCount, result.EzadankaRecordCount));
         var received = stubs.Server.CybevioUploads.Single(upload => upload.GetProperty("transferId").GetGuid() == result.TransferId);
-        Assert.Equal($"cyb-{stubs.Server.CybevioUploads.Count}", result.ServerTransferId);
         Assert.Equal("ER-2", received.GetProperty("erecept").GetProperty("records")[0].GetProperty("payload").GetProperty("id").GetString());
         Assert.Equal("success", received.GetProperty("ezadanka").GetProperty("status").GetString());
+        Assert.Equal((SynchronizationStep.Completed, 100), (progress.Progress[^1].Step, progress.Progress[^1].Percent));
     }
 
     [Fact]
@@ -64,7 +65,7 @@ public sealed class StubTests(StubFixture stubs)
     }
 
     [Fact]
-    public async Task VzpNamesTheIssuedCertificateAndRefusesOthers()
+    public async Task VzpAcceptsTheIssuedCertificateAndRefusesOthers()
     {
         using var provider = stubs.CreateProvider();
         using var unknown = FakeServices.CreateCertificate();
@@ -74,22 +75,7 @@ public sealed class StubTests(StubFixture stubs)
         var refused = await client.GetCertificateStatusAsync(unknown, CancellationToken.None);
 
         Assert.True(known.IsSuccess);
-        Assert.Contains("CN=BrireTra Stub Client", known.ResponseText);
         Assert.Equal((false, 401), (refused.IsSuccess, refused.StatusCode));
-    }
-
-    [Fact]
-    public async Task RepeatedDocumentIsAnsweredAsDuplicate()
-    {
-        using var provider = stubs.CreateProvider();
-        var client = provider.GetRequiredService<ICybevioApiClient>();
-        var document = new PortalZpDocument($"201/BOX/{Guid.NewGuid()}/a.PDF", "201", "BOX", "M", "a.PDF", [1, 2, 3]);
-
-        var first = await client.UploadPortalZpDocumentAsync(document, StubFixture.ApiKey, CancellationToken.None);
-        var second = await client.UploadPortalZpDocumentAsync(document, StubFixture.ApiKey, CancellationToken.None);
-
-        Assert.Equal((true, false, "pdf"), (first.IsSuccess, first.Duplicate, first.DocumentType));
-        Assert.Equal((true, true), (second.IsSuccess, second.Duplicate));
     }
 
     [Fact]

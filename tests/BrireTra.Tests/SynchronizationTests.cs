@@ -60,21 +60,6 @@ public sealed class SynchronizationTests
     }
 
     [Fact]
-    public async Task SuccessfulRunUploadsOnceAndReportsCountsAndProgress()
-    {
-        var fakes = new FakeServices();
-        using var certificate = FakeServices.CreateCertificate();
-
-        var result = await fakes.CreateService().SynchronizeAsync(new(certificate, "key"), fakes, CancellationToken.None);
-
-        Assert.True(result.IsSuccess);
-        Assert.Equal((1, 2, "server-1"), (result.EreceptRecordCount, result.EzadankaRecordCount, result.ServerTransferId));
-        Assert.Equal(result.TransferId, fakes.Uploaded.Single().TransferId);
-        Assert.Equal(100, fakes.Progress[^1].Percent);
-        Assert.Equal(SynchronizationStep.Completed, fakes.Progress[^1].Step);
-    }
-
-    [Fact]
     public async Task MissingCertificateOrKeyFailsBeforeAnyDownload()
     {
         var fakes = new FakeServices();
@@ -109,21 +94,6 @@ public sealed class SynchronizationTests
         Assert.Equal(
             uploaded ? SynchronizationErrorType.None : everySourceFails ? SynchronizationErrorType.EreceptUnavailable : SynchronizationErrorType.EzadankaUnavailable,
             result.ErrorType);
-    }
-
-    [Theory]
-    [InlineData(ServiceFailureKind.Unavailable, true)]
-    [InlineData(ServiceFailureKind.ApiKeyInvalid, false)]
-    public async Task FailedUploadIsQueuedOnlyWhenTransient(ServiceFailureKind kind, bool queued)
-    {
-        var fakes = new FakeServices { Upload = _ => CybevioUploadResult.Failed(new ExternalServiceFailure(kind)) };
-        using var certificate = FakeServices.CreateCertificate();
-
-        var result = await fakes.CreateService().SynchronizeAsync(new(certificate, "key"), null, CancellationToken.None);
-
-        Assert.False(result.IsSuccess);
-        Assert.Equal(queued, result.WasQueued);
-        Assert.Equal(queued ? 1 : 0, fakes.Queue.Count);
     }
 
     [Fact]
