@@ -264,17 +264,22 @@ public sealed class SynchronizationService : ISynchronizationService
         foreach (var document in documents)
         {
             var result = await _cybevioApiClient.UploadPortalZpDocumentAsync(document, apiKey, cancellationToken);
-            if (result.IsSuccess && !mocked)
-            {
-                await _portalZpUploadRegistry.MarkUploadedAsync(document.SourceDocumentId, cancellationToken);
-            }
-            else if (!result.IsSuccess)
+            if (!result.IsSuccess)
             {
                 incompleteMailboxes.Add((document.InsuranceCompany, document.MailboxId));
             }
+            else if (!mocked)
+            {
+                await _portalZpUploadRegistry.MarkUploadedAsync(document.SourceDocumentId, cancellationToken);
+            }
         }
 
-        foreach (var (mailbox, newest) in newestMessages.Where(pair => !mocked && !incompleteMailboxes.Contains(pair.Key)))
+        if (mocked)
+        {
+            return;
+        }
+
+        foreach (var (mailbox, newest) in newestMessages.Where(pair => !incompleteMailboxes.Contains(pair.Key)))
         {
             await _portalZpStateStore.SetWatermarkAsync(mailbox.InsuranceCompany, mailbox.MailboxId, newest, cancellationToken);
         }
