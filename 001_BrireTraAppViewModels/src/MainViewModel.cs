@@ -261,6 +261,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // a second save or cancel are blocked.
         _isSavingApiKey = true;
         OnPropertyChanged(nameof(CanEditConnection));
+        _selectCertificateFromWindowsCommand.NotifyCanExecuteChanged();
+        _selectCertificateFromFileCommand.NotifyCanExecuteChanged();
         try
         {
             // Do not overlap the normal Save/Delete preference path. If save succeeds,
@@ -301,6 +303,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         {
             _isSavingApiKey = false;
             OnPropertyChanged(nameof(CanEditConnection));
+            _selectCertificateFromWindowsCommand.NotifyCanExecuteChanged();
+            _selectCertificateFromFileCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -1034,8 +1038,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private void WaitForCredentialPreference()
     {
         // A version of zero means no preference change was ever queued, so the stored state
-        // already matches and Dispose skips the blocking store call.
-        if (Volatile.Read(ref _credentialPreferenceVersion) == 0)
+        // already matches and Dispose skips the blocking store call. A key save in flight holds
+        // the gate until its continuation runs on the UI thread, which this wait would block; that
+        // save already stores its key with remember on, so Dispose skips the flush then too.
+        if (Volatile.Read(ref _credentialPreferenceVersion) == 0 || _isSavingApiKey)
         {
             return;
         }

@@ -17,6 +17,7 @@ namespace BrireTra.Tests;
 public sealed class ViewModelTests(StubFixture stubs) : ICredentialStore, ICertificatePicker
 {
     private string? _storedKey;
+    private TaskCompletionSource? _slowSave;
 
     [Fact]
     public async Task StartLoadsSavedKeyLastTransferPendingCountAndDemoBanner()
@@ -70,6 +71,22 @@ public sealed class ViewModelTests(StubFixture stubs) : ICredentialStore, ICerti
     }
 
     [Fact]
+    public async Task ClosingTheWindowDuringAKeySaveDoesNotWaitForTheSave()
+    {
+        using var provider = CreateProvider();
+        var viewModel = provider.GetRequiredService<MainViewModel>();
+        viewModel.RememberApiKey = false;
+        viewModel.BeginApiKeyEdit();
+        viewModel.ApiKeyDraft = "new-key";
+        _slowSave = new TaskCompletionSource();
+        var save = viewModel.SaveApiKeyAsync();
+
+        Assert.True(Task.Run(viewModel.Dispose).Wait(TimeSpan.FromSeconds(5)));
+        _slowSave.SetResult();
+        Assert.True(await save);
+    }
+
+    [Fact]
     public void PortalZpAttachmentsAreSavedIntoTheChosenFolder()
     {
         var folder = Directory.CreateDirectory(Path.Combine(stubs.NewDataFolder(), "prilohy")).FullName;
@@ -107,7 +124,7 @@ public sealed class ViewModelTests(StubFixture stubs) : ICredentialStore, ICerti
 
     Task<string?> ICredentialStore.GetApiKeyAsync(CancellationToken cancellationToken) => Task.FromResult(_storedKey);
 
-    Task ICredentialStore.SaveApiKeyAsync(string apiKey, CancellationToken cancellationToken) => Task.FromResult(_storedKey = apiKey);
+    Task ICredentialStore.SaveApiKeyAsync(string apiKey, CancellationToken cancellationToken) => _slowSave?.Task ?? Task.FromResult(_storedKey = apiKey);
 
     Task ICredentialStore.DeleteApiKeyAsync(CancellationToken cancellationToken) => Task.FromResult(_storedKey = null);
 

@@ -35,7 +35,9 @@ public sealed class CredentialStore : ICredentialStore
         ArgumentException.ThrowIfNullOrWhiteSpace(apiKey);
         var protectedKey = ProtectedData.Protect(Encoding.UTF8.GetBytes(apiKey), null, DataProtectionScope.CurrentUser);
         Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-        await File.WriteAllBytesAsync(_filePath, protectedKey, cancellationToken);
+        // The view model waits for this save on the UI thread when the window closes, so the
+        // rest of the method must not need that thread.
+        await File.WriteAllBytesAsync(_filePath, protectedKey, cancellationToken).ConfigureAwait(false);
     }
 
     public Task DeleteApiKeyAsync(CancellationToken cancellationToken = default)
